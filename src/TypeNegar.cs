@@ -79,7 +79,7 @@ internal sealed partial class TrayContext : ApplicationContext
         };
         _watcher.ToolConvertRequested += async () =>
         {
-            try { await selection.ReplaceSelectionAsync(PersianText.Convert, apply: false); } catch { }
+            try { await selection.ReplaceSelectionAsync(PersianText.Convert, switchLayout: false); } catch { }
         };
         var writer = new WritingClient(_settings);
         selection.NothingSelected += () => { if (_writing) Balloon("ابتدا متن را انتخاب کنید."); };
@@ -148,7 +148,7 @@ internal sealed partial class TrayContext : ApplicationContext
     {
         if (mode == "edit")   // ویرایش محلی
         {
-            try { await selection.ReplaceSelectionAsync(t => PersianText.EditPersian(t, _watcher.CleanPersian), apply: false); } catch { }
+            try { await selection.ReplaceSelectionAsync(t => PersianText.EditPersian(t, _watcher.CleanPersian), switchLayout: false); } catch { }
             return;
         }
         _writing = true;
@@ -161,7 +161,7 @@ internal sealed partial class TrayContext : ApplicationContext
                 var (done, err) = await writer.RewriteAsync(mode, t);
                 error = err;
                 return done;
-            }, apply: false, window);
+            }, switchLayout: false, window);
         }
         catch { error ??= "کار انجام نشد."; }
         finally { _writing = false; }
@@ -221,8 +221,8 @@ internal sealed partial class TrayContext : ApplicationContext
     {
         if (_watcher.Last is not { } lastFix) return;
         var (before, after, _) = lastFix;
-        var oldWords = before.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        var newWords = after.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var oldWords = before.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
+        var newWords = after.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
         for (int i = 0; i < oldWords.Length; i++)
             if (i >= newWords.Length || oldWords[i] != newWords[i])
                 _dict.AddUserWord(oldWords[i].Any(c => c is >= '\u0600' and <= '\u06FF'), oldWords[i]);
@@ -246,7 +246,7 @@ internal sealed partial class TrayContext : ApplicationContext
     {
         using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RunKey)!;
         if (item.Checked) key.DeleteValue(nameof(TypeNegar), throwOnMissingValue: false);
-        else key.SetValue(nameof(TypeNegar), "\"" + Environment.ProcessPath + "\"");
+        else key.SetValue(nameof(TypeNegar), "\"" + Application.ExecutablePath + "\"");
         item.Checked = !item.Checked;
     }
 

@@ -17,7 +17,7 @@ static class Installer
     static string InstallDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", AppName);
     static string InstalledExe => Path.Combine(InstallDir, $"{AppName}.exe");
     static string Shortcut => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), $"{AppName}.lnk");
-    static string CurrentExe => Environment.ProcessPath!;
+    static string CurrentExe => Application.ExecutablePath;
     static string Version => typeof(Installer).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
 
     static bool IsInstalledCopy => string.Equals(
@@ -92,7 +92,7 @@ static class Installer
         // اگر نسخه‌ای از برنامه در حال اجرا باشد (به جز همین فرایند) خاموشش می‌کنیم
         foreach (var p in Process.GetProcessesByName(AppName))
         {
-            if (p.Id == Environment.ProcessId) continue;
+            if (p.Id == Process.GetCurrentProcess().Id) continue;
             try { p.Kill(); p.WaitForExit(3000); } catch { }
         }
     }

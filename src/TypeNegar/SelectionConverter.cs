@@ -50,8 +50,8 @@ sealed class SelectionConverter
                 var f = Ch(fa); var e = Ch(en);
                 if (f is char ff && e is char ee && ff != ee)
                 {
-                    _faToEn.TryAdd(ff, ee);
-                    _enToFa.TryAdd(ee, ff);
+                    if (!_faToEn.ContainsKey(ff)) _faToEn[ff] = ee;
+                    if (!_enToFa.ContainsKey(ee)) _enToFa[ee] = ff;
                 }
             }
     }

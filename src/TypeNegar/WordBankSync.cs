@@ -20,6 +20,16 @@ internal sealed class WordBankSync : IDisposable
     public event Action<string>? StatusChanged;
     public string Status { get; private set; } = "همگام\u200Cسازی هنوز انجام نشده";
 
+    /// <summary>The timer first fires shortly after start, then hourly; <see cref="Due"/> decides whether a sync runs.</summary>
+    public WordBankSync(Dictionaries dict, Settings settings, Control ui)
+    {
+        _dict = dict;
+        _settings = settings;
+        _ui = ui;
+        _startupSyncPending = true;
+        _timer = new System.Threading.Timer(OnTimer, null, TimeSpan.FromSeconds(30), TimeSpan.FromHours(1));
+    }
+
     /// <summary>Stable identifier of the installation, derived from the Windows machine GUID;
     /// the fallback id from the settings is used if the registry is unavailable.</summary>
     public static Guid ClientId(Settings s)
@@ -31,9 +41,9 @@ internal sealed class WordBankSync : IDisposable
                 .OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
             if (key?.GetValue("MachineGuid") is string machine && machine.Length > 0)
             {
-                var hash = System.Security.Cryptography.SHA256.HashData(
+                var hash = System.Security.Cryptography.SHA256.Create().ComputeHash(
                     System.Text.Encoding.UTF8.GetBytes("TypeNegar|wordbank|" + machine));
-                return new Guid(hash.AsSpan(0, 16));
+                return new Guid(hash.Take(16).ToArray());
             }
         }
         catch { }
@@ -83,11 +93,11 @@ internal sealed class WordBankSync : IDisposable
             var payload = new
             {
                 clientId = client,
-                items = batch.Select(l => l.Split('\t', 2)).Select(p => new { lang = p[0], text = p[1] })
+                items = batch.Select(l => l.Split(new[] { '\t' }, 2)).Select(p => new { lang = p[0], text = p[1] })
             };
             using var response = await _http.PostAsJsonAsync(baseUrl + "submit", payload);
             // On a rate-limit reply the items stay queued for the next attempt.
-            if (response.StatusCode == System.Net.HttpStatusCode.TooManyRequests) break;
+            if (response.StatusCode == (System.Net.HttpStatusCode)429) break;
             response.EnsureSuccessStatusCode();
             sent += batch.Count;
             lines.RemoveRange(0, batch.Count);

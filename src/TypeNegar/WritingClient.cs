@@ -24,7 +24,7 @@ internal sealed class WritingClient
             var payload = new { clientId = WordBankSync.ClientId(_settings).ToString(), mode, text };
             var response = await _http.PostAsJsonAsync(
                 _settings.ServerUrl.TrimEnd('/') + "/api/write", payload);
-            if (response.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
+            if (response.StatusCode == (System.Net.HttpStatusCode)429)
                 return (null, "سهمیه\u200Cی امروز تمام شده است.");
             if (response.StatusCode == System.Net.HttpStatusCode.ServiceUnavailable)
                 return (null, "سرور مشغول است؛ چند ثانیه\u200Cی دیگر دوباره امتحان کنید.");
