@@ -100,7 +100,9 @@ static class Installer
     /// <summary>میانبر ویندوز از طریق WScript.Shell COM (بدون وابستگی به کتابخانه اضافه).</summary>
     static void CreateShortcut()
     {
-        var shellType = Type.GetTypeFromProgID("WScript.Shell");
+        Type? shellType;
+        try { shellType = Type.GetTypeFromProgID("WScript.Shell"); }
+        catch (NotImplementedException) { return; }   // no COM activation (Mono)
         if (shellType is null) return;
         dynamic shell = Activator.CreateInstance(shellType)!;
         dynamic link = shell.CreateShortcut(Shortcut);

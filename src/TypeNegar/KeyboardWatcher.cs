@@ -15,7 +15,7 @@ sealed class KeyboardWatcher : IDisposable
     const int WH_KEYBOARD_LL = 13, WM_KEYDOWN = 0x100, WM_SYSKEYDOWN = 0x104;
     const uint LLKHF_INJECTED = 0x10, KEYEVENTF_KEYUP = 2, KEYEVENTF_UNICODE = 4;
     /// <summary>How much better (mean log-probability of a trigram) the other reading must score to flip.</summary>
-    const double Margin = 1.0;
+    const double Margin = 0.5;
 
     readonly Dictionaries _dict;
     readonly Control _ui;

@@ -1,3 +1,4 @@
+using System.Net;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
@@ -14,7 +15,6 @@ static class TestEnv
         var home = Path.Combine(Path.GetTempPath(), "typenegar-tests-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
-        Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(home, "registry"));
     }
 
     [DllImport("user32.dll")] static extern void StubType(string line);
@@ -51,5 +51,31 @@ static class TestEnv
             Thread.Sleep(10);
         }
         return done();
+    }
+
+    /// <summary>A server on this machine; <paramref name="answer"/> gives (status, JSON) for each request's path and query, and body.</summary>
+    public static HttpListener Serve(Func<string, string, (int Status, string Json)> answer, out string url)
+    {
+        var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        port.Start();
+        url = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}";
+        port.Stop();
+        var listener = new HttpListener();
+        listener.Prefixes.Add(url + "/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var ctx = await listener.GetContextAsync();
+                var (status, json) = answer(ctx.Request.Url!.PathAndQuery, new StreamReader(ctx.Request.InputStream).ReadToEnd());
+                var bytes = System.Text.Encoding.UTF8.GetBytes(json);
+                ctx.Response.StatusCode = status;
+                ctx.Response.ContentType = "application/json";
+                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                ctx.Response.Close();
+            }
+        });
+        return listener;
     }
 }

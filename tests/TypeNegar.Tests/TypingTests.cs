@@ -69,4 +69,68 @@ public class TypingTests
         app.TypeAndExpect("sghl ", "hello sghl سلام ");
         apps.HideDropDown();
     }
+
+    [Fact]
+    public void MenuTogglesAreKeptAndObeyed()
+    {
+        using var app = new TrayApp();
+        var on = app.Icon.Icon;
+        app.Item("فعال").PerformClick();
+        Assert.NotSame(on, app.Icon.Icon);
+        app.TypeAndExpect("ohki ", "ohki ");
+        app.Item("فعال").PerformClick();
+        app.TypeAndExpect("ohki ", "ohki خانه ");
+
+        var toggles = new (string, Func<Settings, bool>)[] { ("اصلاح زبان", s => s.LayoutFix), ("اصلاح غلط", s => s.TypoFix),
+            ("مرتب\u200Cسازی", s => s.PersianCleanup), ("نمایش اعلان", s => s.Notify), ("تبدیل کلمه", s => s.DoubleShift), ("میانبرها", s => s.ToolShortcuts) };
+        foreach (var (label, setting) in toggles)
+        {
+            app.Item(label).PerformClick();
+            Assert.False(setting(Settings.Load()), label);
+        }
+        var w = app.Watcher;
+        Assert.False(w.LayoutFix || w.TypoFix || w.PersianCleanup || w.DoubleShift || w.ToolShortcuts);
+        app.Item("اجرا با ویندوز").PerformClick();
+        using var run = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
+        Assert.NotNull(run?.GetValue("TypeNegar"));
+    }
+
+    [Fact]
+    public void SnippetEditorSavesASnippetThatThenExpands()
+    {
+        using var app = new TrayApp();
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += (s, e) =>
+        {
+            if (Application.OpenForms.OfType<SnippetsForm>().FirstOrDefault() is not { } form) return;
+            timer.Stop();
+            form.Controls.OfType<DataGridView>().Single().Rows.Add("ممن", "ممنون از شما");
+            form.DialogResult = DialogResult.OK;
+        };
+        timer.Start();
+        app.Item("متن\u200Cهای آماده").PerformClick();
+        Assert.Equal("ممنون از شما", Settings.Load().Snippets["ممن"]);
+        app.TypeAndExpect("{fa}ممن ", "ممنون از شما ");
+    }
+
+    [Fact]
+    public void LetterShortcutSendsTheSelectionToTheServerAndPastesTheAnswer()
+    {
+        string asked = "";
+        using var server = TestEnv.Serve((path, body) => (200, path == "/api/write" && (asked = body) != "" ? "{\"text\":\"نامه\"}" : ""), out var url);
+        using var app = new TrayApp(s => s.ServerUrl = url);
+        app.TypeAndExpect("{fa}متن{Shift+Home}{Ctrl+Alt+L}", "نامه");
+        Assert.Contains("\"mode\":\"letter\",\"text\":\"متن\"", System.Text.RegularExpressions.Regex.Unescape(asked));
+    }
+
+    [Fact]
+    public void PlanFlipsByTheListsThenTheModelThenTheMajority()
+    {
+        using var app = new TrayApp();
+        var (words, flipped) = app.Watcher.Plan(new[] { ("hello", "اثممخ"), ("sghl", "سلام"), ("nkdh", "دنیا"), ("Ha\\cohki", "آشپزخانه") }, false);
+        Assert.Equal(new[] { "hello", "سلام", "دنیا", "آشپزخانه" }, words);   // the last is undecided and follows the majority
+        Assert.Equal(3, flipped);
+        Assert.Equal("Ha\\cohki", app.Watcher.Plan(new[] { ("Ha\\cohki", "آشپزخانه") }, false).Words[0]);
+        Assert.Equal("winter", app.Watcher.Plan(new[] { ("صهدفثق", "winter") }, true).Words[0]);   // by the letter model
+    }
 }
