@@ -90,9 +90,11 @@ public class TypingTests
         }
         var w = app.Watcher;
         Assert.False(w.LayoutFix || w.TypoFix || w.PersianCleanup || w.DoubleShift || w.ToolShortcuts);
-        app.Item("اجرا با ویندوز").PerformClick();
+        var startup = app.Item("اجرا با ویندوز");
+        var was = startup.Checked;
+        startup.PerformClick();
         using var run = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run");
-        Assert.NotNull(run?.GetValue("TypeNegar"));
+        Assert.Equal(!was, run?.GetValue("TypeNegar") is not null);
     }
 
     [Fact]
