@@ -34,6 +34,7 @@ static Proc hook;
 static intptr_t lay = EN;
 static unsigned char held[256];
 static uint32_t seq;
+static int full;
 static pthread_mutex_t mu = PTHREAD_MUTEX_INITIALIZER;
 static uint16_t F[N];
 static int len, cur, anc, dirty;
@@ -254,12 +255,17 @@ static void typech(unsigned c)
 static const char *NM[] = { "Space", "Enter", "Back", "Tab", "Shift", "Ctrl", "Alt", "Pause", "Home", "End", "Left", "Right", "Esc", "Delete" };
 static const unsigned char NV[] = { 0x20, 0x0D, 0x08, 0x09, 0xA0, 0xA2, 0xA4, 0x13, 0x24, 0x23, 0x25, 0x27, 0x1B, 0x2E };
 
-/* {Name} or {Key+Key...}: keys down in order, up in reverse; {fa}/{en} switch the layout, {Wait} sleeps. */
+/* {Name} or {Key+Key...}: keys down in order, up in reverse; {fa}/{en} switch the layout, {Wait} sleeps,
+   {Full} makes the window cover the whole screen (as a game's or a slide show's) or a plain window again. */
 static void named(const char *s, const char *e)
 {
 	int v[8], k = 0, n = e - s;
 	if (n == 2 && (!strncmp(s, "fa", 2) || !strncmp(s, "en", 2))) {
 		lay = *s == 'f' ? FA : EN;
+		return;
+	}
+	if (n == 4 && !strncmp(s, "Full", 4)) {
+		full = !full;
 		return;
 	}
 	if (n == 4 && !strncmp(s, "Wait", 4)) {
@@ -413,9 +419,9 @@ int SetForegroundWindow(void *w)
 
 int GetWindowRect(void *w, int *r)
 {
-	r[0] = r[1] = 100;
-	r[2] = 900;
-	r[3] = 700;
+	r[0] = r[1] = full ? -30000 : 100;
+	r[2] = full ? 30000 : 900;
+	r[3] = full ? 30000 : 700;
 	return 1;
 }
 

@@ -21,7 +21,7 @@ public class StartTests
 
     /// <summary>Clicks the button of the message box on the screen.</summary>
     static void Click(string button) => Process.Start("sh",
-        $"-c \"xdotool mousemove --window $(xdotool search --sync --name '^{button}$' | head -1) 20 10 click 1\"").WaitForExit();
+        $"-c \"xdotool mousemove --window $(xdotool search --sync --onlyvisible --name '^{button}$' | head -1) 20 10 click 1\"").WaitForExit();
 
     static bool Running(string exe)
     {

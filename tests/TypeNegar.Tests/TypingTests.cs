@@ -55,19 +55,23 @@ public class TypingTests
     }
 
     [Fact]
-    public void AnAppIsDisabledAndEnabledFromTheMenu()
+    public void AnAppIsDisabledAndEnabledFromTheMenuAndFullScreenPauses()
     {
         using var app = new TrayApp();
         app.TypeAndExpect("hello ", "hello ");
         var apps = app.Item("برنامه\u200Cها");
         apps.ShowDropDown();
         app.Item("غیرفعال در «" + app.Watcher.LastApp).PerformClick();
-        app.TypeAndExpect("sghl ", "hello sghl ");
+        app.TypeAndExpect("ljk ", "hello ljk ");
         apps.HideDropDown();
         apps.ShowDropDown();   // rebuilt on opening
         app.Item("   " + app.Watcher.LastApp).PerformClick();
-        app.TypeAndExpect("sghl ", "hello sghl سلام ");
+        app.TypeAndExpect("ljk ", "hello ljk متن ");
         apps.HideDropDown();
+
+        app.TypeAndExpect("{Full}{Ctrl+A}{Back}{en}ljk ", "ljk ");
+        app.Item("توقف خودکار").PerformClick();
+        app.TypeAndExpect("ljk {Full}", "ljk متن ");
     }
 
     [Fact]
