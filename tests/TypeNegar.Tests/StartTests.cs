@@ -19,9 +19,12 @@ public class StartTests
 
     static bool Printed(string line) => TestEnv.Pump(() => { lock (Output) return Output.Contains(line); }, 20000);
 
-    /// <summary>Clicks the button of the message box on the screen.</summary>
-    static void Click(string button) => Process.Start("sh",
-        $"-c \"xdotool mousemove --window $(xdotool search --sync --onlyvisible --name '^{button}$' | head -1) 20 10 click 1\"").WaitForExit();
+    /// <summary>Clicks the button of the message box on the screen until <paramref name="done"/>.</summary>
+    static bool Answer(string button, Func<bool> done) => TestEnv.Pump(() =>
+    {
+        Process.Start("sh", $"-c \"for id in $(xdotool search --onlyvisible --name '^{button}$'); do xdotool mousemove --window $id 20 10 click 1; break; done\"").WaitForExit();
+        return done();
+    }, 20000);
 
     static bool Running(string exe)
     {
@@ -45,10 +48,8 @@ public class StartTests
         const string Uninstall = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\TypeNegar";
         var installed = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "TypeNegar", "TypeNegar.exe");
         using var setup = Run(Path.Combine(AppContext.BaseDirectory, "TypeNegar.exe"), "");
-        Click("Yes");
-        Click("OK");   // «نصب شد»
-        Assert.True(setup.WaitForExit(20000));
-        Assert.True(File.Exists(installed));
+        Assert.True(Answer("Yes", () => File.Exists(installed)));
+        Assert.True(Answer("OK", () => setup.HasExited));   // «نصب شد»
         using (var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
             Assert.Equal($"\"{installed}\"", run?.GetValue("TypeNegar"));
         using (var entry = Registry.CurrentUser.OpenSubKey(Uninstall))
@@ -56,8 +57,7 @@ public class StartTests
         Assert.True(TestEnv.Pump(() => Running(installed)));   // started by the installer
 
         using var remove = Run(installed, "--uninstall");
-        Click("Yes");
-        remove.WaitForExit(20000);
+        Assert.True(Answer("Yes", () => remove.HasExited));
         Process.Start("pkill", $"-f {installed}").WaitForExit();
         Assert.Null(Registry.CurrentUser.OpenSubKey(Uninstall));
         using (var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run"))
