@@ -226,12 +226,13 @@ sealed class KeyboardWatcher : IDisposable
     public string CleanPersian(string text)
     {
         text = text.Replace('ي', 'ی').Replace('ى', 'ی').Replace('ك', 'ک');
-        text = Regex.Replace(text, @"(?<![\p{L}\u200C])(ن?می)( ?)(\p{L}+)", m =>
-            _dict.IsKnown(true, m.Groups[3].Value) && (m.Groups[2].Length > 0 || !_dict.IsKnown(true, m.Groups[1].Value + m.Groups[3].Value))
-                ? m.Groups[1].Value + "\u200C" + m.Groups[3].Value : m.Value);
-        return Regex.Replace(text, @"(\p{L}+)( ?)(های|ها|ترین|تر)(?![\p{L}\u200C])", m =>
-            _dict.IsKnown(true, m.Groups[1].Value) && (m.Groups[2].Length > 0 || !_dict.IsKnown(true, m.Groups[1].Value + m.Groups[3].Value))
-                ? m.Groups[1].Value + "\u200C" + m.Groups[3].Value : m.Value);
+        text = Regex.Replace(text, @"(?<![\p{L}\u200C])(ن?می)( ?)(\p{L}+)", m => Join(m, m.Groups[3].Value));
+        return Regex.Replace(text, @"(\p{L}+)( ?)(های|ها|ترین|تر)(?![\p{L}\u200C])", m => Join(m, m.Groups[1].Value));
+
+        // joined when the word part is known, and, where nothing stood between, the two together are not a word
+        string Join(Match m, string word) =>
+            _dict.IsKnown(true, word) && (m.Groups[2].Length > 0 || !_dict.IsKnown(true, m.Groups[1].Value + m.Groups[3].Value))
+                ? m.Groups[1].Value + "\u200C" + m.Groups[3].Value : m.Value;
     }
 
     /// <summary>Types the text as Unicode keystrokes.</summary>
