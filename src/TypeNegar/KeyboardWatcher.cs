@@ -111,7 +111,8 @@ sealed class KeyboardWatcher : IDisposable
         if (ctrl && !alt && vk == 0x5A && Last is not null) { Raise(UndoRequested); return true; }
         Last = null;
         if (ctrl || alt) { EndLine(); return false; }
-        if (vk == 0x20) return OnSpace(window, Native.GetKeyboardLayout(thread));
+        var layout = Native.GetKeyboardLayout(thread);
+        if (vk == 0x20) return OnSpace(window, layout);
         if (vk == 0x08)
         {
             if (_typed.Length == 0) EndLine();
@@ -119,7 +120,6 @@ sealed class KeyboardWatcher : IDisposable
             return false;
         }
 
-        var layout = Native.GetKeyboardLayout(thread);
         var state = new byte[256];
         state[0x10] = Native.GetKeyState(0x10) < 0 ? (byte)0x80 : (byte)0;
         if (Char(vk, state, layout) is not char typed) { EndLine(); return false; }   // Enter, Tab, arrows, Home, End, Esc, …

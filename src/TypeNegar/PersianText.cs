@@ -34,7 +34,7 @@ static class PersianText
     /// <summary>تاریخ میلادی را شمسی و عدد را به حروف می\u200Cکند؛ بقیه\u200Cی متن دست نمی\u200Cخورد.</summary>
     public static string Convert(string text)
     {
-        var result = Numbers.Replace(text, m =>
+        return Numbers.Replace(text, m =>
         {
             var g = m.Groups;
             // سال زیر ۱۷۰۰ شمسی است
@@ -45,7 +45,6 @@ static class PersianText
             var digits = Regex.Replace(Latin(m.Value), "[,٬]", "").TrimStart('0');
             return digits.Length > 12 || !digits.All(char.IsDigit) ? m.Value : Words(digits.Length == 0 ? 0 : long.Parse(digits, CultureInfo.InvariantCulture));
         });
-        return result == text ? text : result;
     }
 
     /// <summary>پاک\u200Cسازی فارسی و سپس نشانه\u200Cگذاری و فاصله\u200Cها.</summary>
