@@ -69,7 +69,7 @@ internal sealed class WordBankSync : IDisposable
             _startupSyncPending = false;
             SetStatus($"آخرین همگام\u200Cسازی: {DateTime.Now:HH:mm} — {sent} ارسال، {received} دریافت");
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or System.Text.Json.JsonException)
         {
             SetStatus("بانک آنلاین در دسترس نیست؛ از بانک لوکال استفاده می\u200Cشود");
         }

@@ -37,5 +37,6 @@ internal sealed class WritingClient
         }
         catch (TaskCanceledException) { return (null, "پاسخ سرور خیلی طول کشید."); }
         catch (HttpRequestException) { return (null, "اتصال به اینترنت یا سرور برقرار نشد."); }
+        catch (System.Text.Json.JsonException) { return (null, "پاسخی دریافت نشد."); }
     }
 }

@@ -127,6 +127,10 @@ public class TypingTests
         using var app = new TrayApp(s => s.ServerUrl = url);
         app.TypeAndExpect("{fa}متن{Shift+Home}{Ctrl+Alt+L}", "نامه");
         Assert.Contains("\"mode\":\"letter\",\"text\":\"متن\"", System.Text.RegularExpressions.Regex.Unescape(asked));
+
+        using var portal = TestEnv.Serve((_, _) => (200, "<html>sign in</html>"), out var portalUrl);   // a success that is not JSON
+        var writer = new WritingClient(new Settings { ServerUrl = portalUrl });
+        Assert.Equal((null, "پاسخی دریافت نشد."), Task.Run(() => writer.RewriteAsync("letter", "متن")).Result);
     }
 
     [Fact]

@@ -40,5 +40,11 @@ public class WordBankSyncTests
         run = sync.RunAsync(force: true);
         Assert.True(TestEnv.Pump(() => run.IsCompleted, 20000));
         Assert.StartsWith("بانک آنلاین در دسترس نیست", sync.Status);
+
+        using var portal = TestEnv.Serve((_, _) => (200, "<html>sign in</html>"), out var portalUrl);   // a success that is not JSON
+        settings.ServerUrl = portalUrl;
+        run = sync.RunAsync(force: true);
+        Assert.True(TestEnv.Pump(() => run.IsCompleted, 20000));
+        Assert.False(run.IsFaulted);
     }
 }
