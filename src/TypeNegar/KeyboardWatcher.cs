@@ -171,7 +171,7 @@ sealed class KeyboardWatcher : IDisposable
         bool persian = layout == _fa;
         var otherLayout = persian ? _en : _fa;
         string before = typed, after = typed;
-        if (LayoutFix && layout != 0 && otherLayout != 0 && Plan(_line, persian).Item1[_line.Count - 1] is var planned && planned != typed)
+        if (LayoutFix && layout != 0 && otherLayout != 0 && Plan(_line, persian).Words[_line.Count - 1] is var planned && planned != typed)
         {
             after = planned;
             Native.PostMessage(window, 0x50, 0, otherLayout);

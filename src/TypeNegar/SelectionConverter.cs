@@ -47,11 +47,10 @@ sealed class SelectionConverter
                     sb.Clear();
                     return Native.ToUnicodeEx(vk, 0, state, sb, sb.Capacity, 0x4, hkl) == 1 ? sb[0] : null;
                 }
-                var f = Ch(fa); var e = Ch(en);
-                if (f is char ff && e is char ee && ff != ee)
+                if (Ch(fa) is char f && Ch(en) is char e && f != e)
                 {
-                    if (!_faToEn.ContainsKey(ff)) _faToEn[ff] = ee;
-                    if (!_enToFa.ContainsKey(ee)) _enToFa[ee] = ff;
+                    if (!_faToEn.ContainsKey(f)) _faToEn[f] = e;
+                    if (!_enToFa.ContainsKey(e)) _enToFa[e] = f;
                 }
             }
     }
@@ -92,18 +91,18 @@ sealed class SelectionConverter
 
         // Split keeps the separators (captured group) between the tokens; each token's
         // outer punctuation is kept apart from its core.
-        var txt = Regex.Split(text, @"(\s+)");
-        var lead = new string[txt.Length]; var core = new string[txt.Length]; var tokens = new string[txt.Length];
-        var trail = new string[txt.Length];
-        for (int i = 0; i < txt.Length; i++)
+        var parts = Regex.Split(text, @"(\s+)");
+        var lead = new string[parts.Length]; var tokens = new string[parts.Length];
+        var trail = new string[parts.Length];
+        for (int i = 0; i < parts.Length; i++)
         {
             // Separators (spaces/newlines) and empty tokens are kept as they are.
-            if (string.IsNullOrWhiteSpace(txt[i]) || txt[i].Length == 0)
+            if (string.IsNullOrWhiteSpace(parts[i]) || parts[i].Length == 0)
             {
-                tokens[i] = txt[i]; lead[i] = core[i] = trail[i] = ""; continue;
+                tokens[i] = parts[i]; lead[i] = trail[i] = ""; continue;
             }
-            bool tokenPersian = txt[i].Any(IsPersianChar);
-            (lead[i], tokens[i], trail[i]) = SplitPunctuation(txt[i], tokenPersian);
+            bool tokenPersian = parts[i].Any(IsPersianChar);
+            (lead[i], tokens[i], trail[i]) = SplitPunctuation(parts[i], tokenPersian);
         }
 
         var fixedToks = (string[])tokens.Clone();
@@ -131,9 +130,9 @@ sealed class SelectionConverter
             if (run.Count == 0) { idx++; continue; }
 
             var candidates = run.Select(t => (tokens[t], Flip(tokens[t], persian)!)).ToList();
-            var cands = _watcher.Plan(candidates, persian).Item1;
+            var planned = _watcher.Plan(candidates, persian).Words;
             for (int i = 0; i < run.Count; i++)
-                if (cands[i] != tokens[run[i]]) { fixedToks[run[i]] = cands[i]; changed = true; }
+                if (planned[i] != tokens[run[i]]) { fixedToks[run[i]] = planned[i]; changed = true; }
             idx = k;
         }
 
@@ -155,9 +154,9 @@ sealed class SelectionConverter
         var sb = new StringBuilder();
         for (int t = 0; t < tokens.Length; t++)
         {
-            if (string.IsNullOrWhiteSpace(tokens[t])) { sb.Append(txt[t]); continue; }
+            if (string.IsNullOrWhiteSpace(tokens[t])) { sb.Append(parts[t]); continue; }
             bool persian = tokens[t].Any(IsPersianChar) || (tokens[t].Length == 0 &&
-                                                            txt[t].Any(IsPersianChar));
+                                                            parts[t].Any(IsPersianChar));
             bool flipped = fixedToks[t].Length > 0 && fixedToks[t] != tokens[t] &&
                            fixedToks[t].Any(IsPersianChar) != persian;
             sb.Append(flipped ? FlipPunct(lead[t], persian) : lead[t])
