@@ -36,7 +36,7 @@ internal sealed partial class TrayContext : ApplicationContext
         ApplySnippets();
 
         var enabled = new ToolStripMenuItem("فعال", null, (s, e) => Toggle((ToolStripMenuItem)s!)) { Checked = _settings.Enabled };
-        var fa = new ToolStripMenuItem("اصلاح زبان کیبورد (فارسی ↔ انگلیسی)", null, (s, e) => { _watcher.LayoutFix = _settings.LayoutFix = ((ToolStripMenuItem)s!).Checked = !_settings.LayoutFix; _settings.Save(); }) { Checked = _settings.LayoutFix };
+        var layoutFix = new ToolStripMenuItem("اصلاح زبان کیبورد (فارسی ↔ انگلیسی)", null, (s, e) => { _watcher.LayoutFix = _settings.LayoutFix = ((ToolStripMenuItem)s!).Checked = !_settings.LayoutFix; _settings.Save(); }) { Checked = _settings.LayoutFix };
         var typo = new ToolStripMenuItem("اصلاح غلط تایپی", null, (s, e) => { _watcher.TypoFix = _settings.TypoFix = ((ToolStripMenuItem)s!).Checked = !_settings.TypoFix; _settings.Save(); }) { Checked = _settings.TypoFix };
         var cleanup = new ToolStripMenuItem("مرتب\u200Cسازی متن فارسی (نیم\u200Cفاصله، ی و ک)", null, (s, e) => { _watcher.PersianCleanup = _settings.PersianCleanup = ((ToolStripMenuItem)s!).Checked = !_settings.PersianCleanup; _settings.Save(); }) { Checked = _settings.PersianCleanup };
         var notify = new ToolStripMenuItem("نمایش اعلان", null, (s, e) => { _settings.Notify = ((ToolStripMenuItem)s!).Checked = !_settings.Notify; _settings.Save(); }) { Checked = _settings.Notify };
@@ -90,9 +90,8 @@ internal sealed partial class TrayContext : ApplicationContext
             nint win = Native.GetForegroundWindow();
             if (mode is not null) { _ = RunWriting(selection, writer, mode, win); return; }
             var pick = new ContextMenuStrip { RightToLeft = RightToLeft.Yes };
-            foreach (var p in new[] { ("لحن رسمی", "formal"), ("لحن اداری", "admin"), ("لحن خودمانی", "casual"), ("ویرایش املا و نشانه\u200Cها", "edit"), ("نامه\u200Cی رسمی", "letter") })
+            foreach (var (label, m) in new[] { ("لحن رسمی", "formal"), ("لحن اداری", "admin"), ("لحن خودمانی", "casual"), ("ویرایش املا و نشانه\u200Cها", "edit"), ("نامه\u200Cی رسمی", "letter") })
             {
-                var (label, m) = p;
                 pick.Items.Add(label, null, (s, e) => { SetForegroundWindow(win); _ = RunWriting(selection, writer, m, win); });
             }
             // منو پس از بسته شدن آزاد می\u200Cشود
@@ -115,7 +114,7 @@ internal sealed partial class TrayContext : ApplicationContext
         apps.DropDownOpening += (s, e) => RebuildAppsMenu(apps);
         RebuildAppsMenu(apps);
         var settingsMenu = new ToolStripMenuItem("تنظیمات");
-        settingsMenu.DropDownItems.AddRange(new ToolStripItem[] { fa, typo, cleanup, apps, syncMenu, new ToolStripSeparator(), notify, startup });
+        settingsMenu.DropDownItems.AddRange(new ToolStripItem[] { layoutFix, typo, cleanup, apps, syncMenu, new ToolStripSeparator(), notify, startup });
         settingsMenu.DropDown.RightToLeft = RightToLeft.Yes;
         var menu = new ContextMenuStrip { RightToLeft = RightToLeft.Yes };
         menu.Items.AddRange(new ToolStripItem[] { enabled, settingsMenu, undo, selShift, toolsMenu, new ToolStripSeparator(), new ToolStripMenuItem("خروج", null, (s, e) => ExitThread()) });
@@ -187,7 +186,7 @@ internal sealed partial class TrayContext : ApplicationContext
     {
         _watcher.Enabled = _settings.Enabled = item.Checked = !item.Checked;
         _settings.Save();
-        _icon!.Icon = TrayIcon(item.Checked);
+        _icon.Icon = TrayIcon(item.Checked);
     }
 
     /// <summary>
@@ -205,7 +204,7 @@ internal sealed partial class TrayContext : ApplicationContext
             apps.DropDownItems.Add(new ToolStripMenuItem($"غیرفعال در «{last}»", null, (s, e) =>
             {
                 _settings.ExcludedApps.Add(last); _settings.Save();
-                if (_settings.Notify) _icon!.ShowBalloonTip(1500, "تایپ\u200Cنگار", $"در «{last}» دیگر متنی تغییر نمی\u200Cکند.", ToolTipIcon.None);
+                if (_settings.Notify) _icon.ShowBalloonTip(1500, "تایپ\u200Cنگار", $"در «{last}» دیگر متنی تغییر نمی\u200Cکند.", ToolTipIcon.None);
             }));
         if (_settings.ExcludedApps.Count > 0)
         {
@@ -232,7 +231,7 @@ internal sealed partial class TrayContext : ApplicationContext
             if (fromMenu) await Task.Delay(300);
             await _watcher.UndoLastAsync();
             if (_settings.Notify)
-                _icon!.ShowBalloonTip(1500, "برگردانده شد", "دیگر این کلمه را تغییر نمی\u200Cدهم.", ToolTipIcon.None);
+                _icon.ShowBalloonTip(1500, "برگردانده شد", "دیگر این کلمه را تغییر نمی\u200Cدهم.", ToolTipIcon.None);
         }));
     }
 
