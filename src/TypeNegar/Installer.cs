@@ -53,9 +53,8 @@ static class Installer
             return true;
         }
 
-        var isInstalled = IsInstalledCopy;
         // نصب فقط وقتی لازم است که برنامه پرتابل (می‌تواند پاک/جابه‌جا شود) و نسخه نصب‌شده نباشیم
-        if (args.Contains("--portable") || isInstalled) return false;
+        if (args.Contains("--portable") || IsInstalledCopy) return false;
         var embedded = File.Exists(Path.Combine(AppContext.BaseDirectory, $"{AppName}.dll"));
         if (embedded) return false;
 

@@ -26,7 +26,6 @@ sealed class Settings
     public List<string> ExcludedApps { get; set; } =
         ["KeePass", "KeePassXC", "1Password", "Bitwarden", "mstsc"];
 
-    // --- Online plans ---
     public bool OnlineSync { get; set; } = false;
     public string ServerUrl { get; set; } = "https://sync.example";
     public int SyncDays { get; set; } = 3;
